@@ -23,7 +23,7 @@ namespace MyGame.Shared
     }
 
     // --- 世界地图 ---
-    public enum TileKind { City, Monster, Resource }
+    public enum TileKind { City, Monster, Resource, Empty }
 
     public enum TroopType { Infantry, Lancer, Marksman }
 
@@ -76,8 +76,4 @@ namespace MyGame.Shared
     {
         Create, Join, Leave, Kick, Chat, RequestHelp, Help, StartRally, JoinRally, CancelRally,
     }
-
-    public enum ExpeditionSkillKind { Attack, Defense, Health, AllStats, HuntAttack, GatherSpeed }
-
-    public enum ExploreSkillKind { Strike, Sweep, Heal, TeamDefense, DamageReduction }
 }

@@ -223,7 +223,7 @@ namespace MyGame.Shared
                     var sk = SkillConfig.Explore(f.HeroId);
                     if (sk == null || sk.Cooldown == 0 || round % sk.Cooldown != 0) continue;
                     double v = sk.Value(f.SkillLevel);
-                    if (sk.Kind == ExploreSkillKind.TargetedNuke)
+                    if (sk.Kind == ExploreSkillKind.Strike)
                     {
                         var t = FirstAlive(b);
                         if (t != null) { double d = Hit(t, v * Damage(f, t), deaths); dmgA += d; skillLog.Add(Short(f) + "「" + sk.Name + "」" + Math.Round(d)); }
