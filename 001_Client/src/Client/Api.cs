@@ -72,17 +72,17 @@ namespace MyGame.Client
         public static Sprite Icon(string name) => Get("icons/" + name);
         public static Sprite Building(BuildingType t) => t switch
         {
-            BuildingType.Keep => Get("rts/medievalStructure_19"),
-            BuildingType.Tower => Get("rts/medievalStructure_17"),
-            BuildingType.Mine => Get("rts/medievalStructure_21"),
-            BuildingType.LumberMill => Get("rts/medievalStructure_07"),
-            BuildingType.Quarry => Get("rts/medievalStructure_08"),
+            BuildingType.Furnace => Get("rts/medievalStructure_19"),
+            BuildingType.Shelter => Get("rts/medievalStructure_17"),
+            BuildingType.CoalMine => Get("rts/medievalStructure_21"),
+            BuildingType.Sawmill => Get("rts/medievalStructure_07"),
+            BuildingType.HunterHut => Get("rts/medievalStructure_08"),
             BuildingType.IronMine => Get("rts/medievalStructure_05"),
-            BuildingType.Warehouse => Get("rts/medievalStructure_02"),
-            BuildingType.Barracks => Get("rts/medievalStructure_16"),
-            BuildingType.Lab => Get("rts/medievalStructure_10"),
-            BuildingType.Stable => Get("rts/medievalStructure_23"),
-            BuildingType.Watchtower => Get("rts/medievalStructure_04"),
+            BuildingType.Infirmary => Get("rts/medievalStructure_02"),
+            BuildingType.InfantryCamp => Get("rts/medievalStructure_16"),
+            BuildingType.Academy => Get("rts/medievalStructure_10"),
+            BuildingType.LancerCamp => Get("rts/medievalStructure_23"),
+            BuildingType.MarksmanCamp => Get("rts/medievalStructure_04"),
             _ => null,
         };
         public static Sprite City => Get("rts/medievalStructure_06");
@@ -92,38 +92,38 @@ namespace MyGame.Client
         public static Sprite ResourceTile(int r) => r switch { 1 => Get("rts/medievalEnvironment_03"), 2 => Get("rts/medievalEnvironment_09"), 3 => Get("rts/medievalEnvironment_17"), _ => Get("rts/medievalEnvironment_19") };
         public static Sprite Hero(int heroId) => heroId switch
         {
-            (int)HeroType.Cecil => Get("rts/medievalUnit_15"),
-            (int)HeroType.Laurie => Get("rts/medievalUnit_13"),
-            (int)HeroType.Alice => Get("rts/medievalUnit_23"),
-            (int)HeroType.Felix => Get("rts/medievalUnit_04"),
-            (int)HeroType.Mia => Get("rts/medievalUnit_21"),
-            (int)HeroType.Nate => Get("rts/medievalUnit_17"),
+            1 => Get("rts/medievalUnit_15"),
+            2 => Get("rts/medievalUnit_13"),
+            3 => Get("rts/medievalUnit_23"),
+            4 => Get("rts/medievalUnit_04"),
+            5 => Get("rts/medievalUnit_21"),
+            6 => Get("rts/medievalUnit_17"),
             _ => null,
         };
-        public static Sprite Monster(TroopType t) => t switch { TroopType.MonsterWolf => Icon("wolf-head"), TroopType.MonsterOgre => Icon("gorilla"), _ => Icon("bear-head") };
+        public static Sprite Monster(TroopType t) => t switch { TroopType.Lancer => Icon("wolf-head"), TroopType.Marksman => Icon("gorilla"), _ => Icon("bear-head") };
         public static Sprite Tech(TechType t) => t switch
         {
-            TechType.Economy => Icon("resource_wheat"),
-            TechType.Logistics => Icon("structure_house"),
-            TechType.Rush => Icon("hourglass"),
-            TechType.Exploration => Icon("resource_lumber"),
-            TechType.Sharpness => Icon("sword"),
-            TechType.Tactics => Icon("shield"),
-            TechType.Mitosis => Icon("pawns"),
-            TechType.March => Icon("flag_triangle"),
+            TechType.Production => Icon("resource_wheat"),
+            TechType.BuildSpeed => Icon("structure_house"),
+            TechType.TrainSpeed => Icon("hourglass"),
+            TechType.GatherSpeed => Icon("resource_lumber"),
+            TechType.TroopAttack => Icon("sword"),
+            TechType.TroopDefense => Icon("shield"),
+            TechType.TroopHealth => Icon("pawns"),
+            TechType.MarchSpeed => Icon("flag_triangle"),
             _ => null,
         };
         public static Sprite Stat(StatType s) => s switch
         {
-            StatType.BuildingsLost => Icon("structure_house"),
+            StatType.Upgrades => Icon("structure_house"),
             StatType.MonstersKilled => Icon("sword"),
-            StatType.HardestMonster => Icon("bear-head"),
-            StatType.MostResources => Icon("resource_lumber"),
-            StatType.PlayersCrushed => Icon("flag_triangle"),
-            StatType.LongestSiege => Icon("hourglass"),
-            StatType.HighestRank => Icon("crown_a"),
+            StatType.Trained => Icon("bear-head"),
+            StatType.Gathers => Icon("resource_lumber"),
+            StatType.Challenges => Icon("flag_triangle"),
+            StatType.IdleClaims => Icon("hourglass"),
+            StatType.Recruits => Icon("crown_a"),
             _ => null,
         };
-        public static Sprite Troop(TroopType t) => t switch { TroopType.MonsterWolf => Get("rts/medievalUnit_21"), TroopType.MonsterOgre => Get("rts/medievalUnit_20"), _ => Get("rts/medievalUnit_22") };
+        public static Sprite Troop(TroopType t) => t switch { TroopType.Lancer => Get("rts/medievalUnit_21"), TroopType.Marksman => Get("rts/medievalUnit_20"), _ => Get("rts/medievalUnit_22") };
     }
 }

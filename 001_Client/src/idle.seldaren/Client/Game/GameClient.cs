@@ -561,10 +561,10 @@ namespace MyGame.Client
             switch (b.Type)
             {
                 case BuildingType.Furnace: return "营地的核心。等级决定其他建筑上限。\n点燃时每小时烧煤 " + b.Level * 30;
-                case BuildingType.Tent: return "容纳幸存者 " + b.Level * 5 + " 人";
+                case BuildingType.Shelter: return "容纳幸存者 " + b.Level * 5 + " 人";
                 default:
                     if (b.Type == BuildingType.Academy) return "在「科技」页研究科技。\n科技等级上限 = 研究所等级，等级越高研究越快";
-                    if (b.Type == BuildingType.Hospital) return "战斗损失先进医院变成伤兵，可在「军队」页治疗。\n容量 " + b.Level * 200 + " 人";
+                    if (b.Type == BuildingType.Infirmary) return "战斗损失先进医院变成伤兵，可在「军队」页治疗。\n容量 " + b.Level * 200 + " 人";
                     if (TroopConfig.IsCamp(b.Type))
                         return "在「军队」页训练士兵。\n每批最多 " + TroopConfig.MaxBatch(b.Level) + " 人，等级越高训练越快";
                     var p = GameConfig.ProductionPerHour(b.Type, b.Level);
@@ -617,11 +617,11 @@ namespace MyGame.Client
             switch (t)
             {
                 case BuildingType.Furnace: return new Color(0.85f, 0.4f, 0.15f);
-                case BuildingType.Tent: return new Color(0.5f, 0.4f, 0.65f);
-                case BuildingType.LumberCamp: return new Color(0.6f, 0.45f, 0.25f);
+                case BuildingType.Shelter: return new Color(0.5f, 0.4f, 0.65f);
+                case BuildingType.Sawmill: return new Color(0.6f, 0.45f, 0.25f);
                 case BuildingType.CoalMine: return new Color(0.3f, 0.55f, 0.3f);
                 case BuildingType.IronMine: return new Color(0.3f, 0.3f, 0.32f);
-                case BuildingType.Storehouse: return new Color(0.45f, 0.55f, 0.65f);
+                case BuildingType.HunterHut: return new Color(0.45f, 0.55f, 0.65f);
                 default: return Gray;
             }
         }
@@ -953,7 +953,7 @@ namespace MyGame.Client
                 UI.Height(UI.Rect("Gap", train), 2f);
             }
             var woundedRow = UI.Row(train, 48f);
-            UI.Place(UI.Icon(woundedRow, Art.Building(BuildingType.Hospital)).rectTransform, 0f, 0.05f, 0.08f, 0.95f);
+            UI.Place(UI.Icon(woundedRow, Art.Building(BuildingType.Infirmary)).rectTransform, 0f, 0.05f, 0.08f, 0.95f);
             _woundedText = UI.Label(woundedRow, "", 18);
             UI.Place(_woundedText.rectTransform, 0.09f, 0f, 1f, 1f);
             var heal = UI.Button(train, "", () => DoAction(new ActionRequest { Type = ActionType.Heal }),
