@@ -17,8 +17,9 @@ namespace MyGame.Server
             var builder = WebApplication.CreateBuilder(args);
             if (builder.Configuration["urls"] == null) builder.WebHost.UseUrls("http://localhost:5000");
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
+            builder.Services.AddSingleton<Game>();
             var app = builder.Build();
-            var game = new Game();
+            var game = app.Services.GetRequiredService<Game>();
             app.Lifetime.ApplicationStopping.Register(game.Dispose);
             app.UseWebSockets();
 
