@@ -1,5 +1,5 @@
 // Stand-in for the Unity player: boots GameClient, runs about 30 frames a second, and reads typed commands in place of
-// screen and mouse: show, click X, type X text, wait S, quit.
+// screen and mouse: show, click X, type X text, wait S, quit. `--prefs FILE` keeps this player's PlayerPrefs apart.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -8,6 +8,7 @@ using System.Threading;
 using UnityEngine;
 
 Console.OutputEncoding = System.Text.Encoding.UTF8;
+if (args.Length == 2 && args[0] == "--prefs") PlayerPrefs.FilePath = args[1];
 var commands = new BlockingCollection<string>();
 new Thread(() =>
 {
