@@ -33,7 +33,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
-        public bool activeSelf { get; private set; } = true;
         public Transform transform { get; }
 
         public GameObject(string name) : this(name, new Type[0]) { }
@@ -47,9 +46,7 @@ namespace UnityEngine
             foreach (var t in components) AddComponent(t);
         }
 
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value) => activeSelf = value;
+        public bool activeInHierarchy => !destroyed;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -93,7 +90,7 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (var child in transform.children.ToArray()) child.gameObject.DestroyTree();
-            transform.SetParent(null);
+            transform.SetParent(null, false);
             foreach (var c in Components.ToArray()) c.Dispose();
             destroyed = true;
             All.Remove(this);
@@ -153,8 +150,6 @@ namespace UnityEngine
 
         public Transform GetChild(int index) => children[index];
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             parent?.children.Remove(this);
@@ -169,8 +164,5 @@ namespace UnityEngine
         public Vector2 anchorMax = new Vector2(0.5f, 0.5f);
         public Vector2 offsetMin;
         public Vector2 offsetMax;
-        public Vector2 anchoredPosition;
-        public Vector2 sizeDelta;
-        public Vector2 pivot = new Vector2(0.5f, 0.5f);
     }
 }

@@ -10,12 +10,10 @@ namespace UnityEngine
 {
     public class AsyncOperation
     {
-        public bool isDone { get; internal set; }
         public event Action<AsyncOperation> completed;
 
         internal void Finish()
         {
-            isDone = true;
             completed?.Invoke(this);
         }
     }
@@ -36,7 +34,6 @@ namespace UnityEngine.Networking
     public class UploadHandler
     {
         public byte[] data { get; protected set; }
-        public string contentType;
     }
 
     public class UploadHandlerRaw : UploadHandler

@@ -108,7 +108,6 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public float preferredHeight = -1;
-        public float flexibleWidth = -1;
     }
 
     public class VerticalLayoutGroup : Behaviour
