@@ -13,6 +13,8 @@ namespace MyGame.Server
 
         bool SameAlliance(Account acc, long otherUid) => acc.AllianceId != 0 && _players[otherUid].AllianceId == acc.AllianceId;
 
+        string CheckCity(Account acc, WorldObject city) => PvpLogic.CheckAttack(acc.State, acc.Uid, View(city), SameAlliance(acc, city.OwnerId));
+
         void PushMembers(AllianceInfo info, string message)
         {
             foreach (var m in info.Members) Push(_players[m.Uid], message);
@@ -164,11 +166,8 @@ namespace MyGame.Server
             var target = _world.Find(o => o.Id == targetId && o.Kind != TileKind.Resource);
             if (target == null) return "目标无效";
             var s = acc.State;
-            if (target.Kind == TileKind.City)
-            {
-                string err = PvpLogic.CheckAttack(s, acc.Uid, View(target), SameAlliance(acc, target.OwnerId));
-                if (err != null) return err;
-            }
+            string err = target.Kind == TileKind.City ? CheckCity(acc, target) : null;
+            if (err != null) return err;
             bool monster = target.Kind == TileKind.Monster;
             var r = new Rally
             {
@@ -179,11 +178,17 @@ namespace MyGame.Server
             };
             r.ArriveAt = r.LaunchAt + ArmyLogic.MarchTime(s, WorldConfig.Distance(s.CityX, s.CityY, target.X, target.Y));
             ArmyLogic.ArmyBonus(s, monster, out r.AtkBonus, out r.DefBonus, out r.HpBonus);
-            string error = RallyLogic.Commit(s, r, troops, now);
-            if (error != null) return error;
-            r.Members.Add(new RallyMember { Uid = acc.Uid, Name = acc.Name, Troops = (int[])troops.Clone() });
-            info.Rallies.Add(r);
-            return null;
+            err = Enlist(acc, r, troops, now);
+            if (err == null) info.Rallies.Add(r);
+            return err;
+        }
+
+        // 兵力交给集结，成员记下带了多少
+        string Enlist(Account acc, Rally r, int[] troops, long now)
+        {
+            string error = RallyLogic.Commit(acc.State, r, troops, now);
+            if (error == null) r.Members.Add(new RallyMember { Uid = acc.Uid, Name = acc.Name, Troops = (int[])troops.Clone() });
+            return error;
         }
 
         string JoinRally(Account acc, AllianceInfo info, int rallyId, int[] troops, long now)
@@ -193,10 +198,7 @@ namespace MyGame.Server
             if (now >= r.LaunchAt) return "集结已出发";
             if (r.Members.Count >= RallyConfig.MaxMembers) return "集结人数已满";
             if (r.Members.Exists(m => m.Uid == acc.Uid)) return "你已经在这个集结里了";
-            string error = RallyLogic.Commit(acc.State, r, troops, now);
-            if (error != null) return error;
-            r.Members.Add(new RallyMember { Uid = acc.Uid, Name = acc.Name, Troops = (int[])troops.Clone() });
-            return null;
+            return Enlist(acc, r, troops, now);
         }
 
         string CancelRally(Account acc, AllianceInfo info, int rallyId, long now)

@@ -111,7 +111,7 @@ namespace MyGame.Server
                 GameLogic.Tick(s, now);
                 var kind = a.Type == ActionType.Attack ? TileKind.Monster : a.Type == ActionType.Gather ? TileKind.Resource : TileKind.City;
                 var target = _world.Find(o => o.Id == a.TargetId && o.Kind == kind);
-                if (target != null && kind == TileKind.City) r.Error = PvpLogic.CheckAttack(s, acc.Uid, View(target), SameAlliance(acc, target.OwnerId));
+                if (target != null && kind == TileKind.City) r.Error = CheckCity(acc, target);
                 r.Error ??= ArmyLogic.StartMarch(s, target, a.Troops, now);
             }
             else r = GameLogic.Apply(s, a, now, _rng);
