@@ -1,4 +1,6 @@
 using System.Linq;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using MyGame.Shared;
 using UnityEngine;
 using Xunit;
@@ -28,11 +30,17 @@ namespace MyGame.Tests
         [Fact]
         public void LoginWithTheRightPasswordOpensTheGame_WrongOneShowsTheError()
         {
+            using var page = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            page.Run(ctx => ctx.Response.WriteAsync("<html>路由器登录</html>"));
+            page.StartAsync().Wait();
             using var p = new Player();
             p.Register("bob");
             p.Click("退出登录");
             p.Auth("登录", "bob", "nope");
             p.See("用户名或密码错误");
+            p.Type("例如", new System.Uri(page.Urls.First()).Authority);
+            p.Click("登录");
+            p.See("出错了 (200)");
             p.Auth("登录", "bob", "pw");
             p.See("退出登录");
         }

@@ -46,7 +46,11 @@ namespace MyGame.Client
                 if (req.result != UnityWebRequest.Result.ConnectionError)
                 {
                     r.Status = req.responseCode;
-                    if (req.result == UnityWebRequest.Result.Success) r.Data = JsonConvert.DeserializeObject<T>(req.downloadHandler.text);
+                    if (req.result == UnityWebRequest.Result.Success)
+                    {
+                        try { r.Data = JsonConvert.DeserializeObject<T>(req.downloadHandler.text); }
+                        catch (JsonException) { }
+                    }
                 }
                 req.Dispose();
                 tcs.SetResult(r);

@@ -53,7 +53,8 @@ namespace MyGame.Client
 
         public static T Height<T>(T c, float height) where T : Component
         {
-            var element = c.GetComponent<LayoutElement>() ?? c.gameObject.AddComponent<LayoutElement>();
+            var element = c.GetComponent<LayoutElement>();
+            if (element == null) element = c.gameObject.AddComponent<LayoutElement>();
             element.preferredHeight = height;
             return c;
         }
