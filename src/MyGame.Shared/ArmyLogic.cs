@@ -194,9 +194,9 @@ public static class ArmyLogic
         var m = s.March;
         int men = 0;
         foreach (int n in m.Troops) men += n;
-        double take = Math.Floor(Math.Min(available, men * 10.0));
-        double perHour = men * 0.2 * (1 + TechLogic.Bonus(s, TechType.GatherSpeed) + m.GatherBonus);
-        long sec = (long)Math.Ceiling(take / perHour);
+        double take = Math.Floor(Math.Min(available, men * WorldConfig.LoadPerTroop));
+        double perSecond = men * WorldConfig.GatherPerTroopPerSecond * (1 + TechLogic.Bonus(s, TechType.GatherSpeed) + m.GatherBonus);
+        long sec = (long)Math.Ceiling(take / perSecond);
         SurvivorsAll(m);
         m.Gathered = take;
         m.Won = true;

@@ -43,9 +43,9 @@ namespace MyGame.Shared
 
         public static int Survivors(PlayerState s)
         {
-            int n = 5;
+            int n = GameConfig.BaseSurvivors;
             foreach (var b in s.Buildings)
-                if (b.Type == BuildingType.Shelter) n += b.Level * 5;
+                if (b.Type == BuildingType.Shelter) n += b.Level * GameConfig.SurvivorsPerShelterLevel;
             return n;
         }
 
@@ -55,8 +55,8 @@ namespace MyGame.Shared
         public static double Efficiency(PlayerState s)
         {
             double e = 1.0;
-            if (!IsWarm(s)) e *= 0.5;
-            if (!IsFed(s)) e *= 0.5;
+            if (!IsWarm(s)) e *= GameConfig.ColdPenalty;
+            if (!IsFed(s)) e *= GameConfig.HungerPenalty;
             return e;
         }
 
@@ -79,8 +79,8 @@ namespace MyGame.Shared
                 net.Coal += p.Coal * eff;
                 net.Iron += p.Iron * eff;
             }
-            net.Food -= Survivors(s) * 10.0;
-            if (s.FurnaceOn) net.Coal -= FurnaceLevel(s) * 30.0;
+            net.Food -= Survivors(s) * GameConfig.FoodPerSurvivorPerHour;
+            if (s.FurnaceOn) net.Coal -= FurnaceLevel(s) * GameConfig.CoalBurnPerFurnaceLevelPerHour;
             return net;
         }
 
@@ -89,7 +89,7 @@ namespace MyGame.Shared
         {
             while (s.LastTick < now)
             {
-                long end = Math.Min(now, s.LastTick + 60);
+                long end = Math.Min(now, s.LastTick + GameConfig.TickStepSeconds);
                 if (s.QueueBuildingId != 0 && s.QueueFinishAt > s.LastTick && s.QueueFinishAt < end) end = s.QueueFinishAt;
                 end = ArmyLogic.NextEvent(s, end);  // 保证拆分点落在行军到达/回城时刻
                 end = TechLogic.NextEvent(s, end);  // 保证拆分点也落在科研到期时刻
@@ -180,7 +180,7 @@ namespace MyGame.Shared
 
         public static string? CheckBuild(PlayerState s, BuildingType t, int x, int y)
         {
-            if (x < 0 || y < 0 || x >= 6 || y >= 6) return "位置无效";
+            if (x < 0 || y < 0 || x >= GameConfig.GridWidth || y >= GameConfig.GridHeight) return "位置无效";
             if (At(s, x, y) != null) return "这里已经有建筑";
             if (s.QueueBuildingId != 0) return "建造队列忙";
             if (Count(s, t) >= GameConfig.MaxCount(t)) return "数量已达上限";

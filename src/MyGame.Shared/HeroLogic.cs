@@ -207,7 +207,7 @@ namespace MyGame.Shared
                     r.Lines.Add(Short(f) + "「" + sk.Name + "」：全队受到伤害 -" + Math.Round(v * 100) + "%");
                 }
             }
-            damageReduction = Math.Min(0.5, damageReduction);
+            damageReduction = Math.Min(SkillConfig.MaxDamageReduction, damageReduction);
 
             int n = Math.Max(a.Count, b.Count);
             for (int round = 1; round <= HeroConfig.MaxBattleRounds; round++)

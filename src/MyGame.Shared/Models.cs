@@ -38,7 +38,7 @@ namespace MyGame.Shared
         public long IdleSince;   // 上次领取挂机收益的时间
 
         // v3：部队系统
-        public int[] Troops = new int[15];                             // 新档从 0 开始
+        public int[] Troops = new int[TroopConfig.SlotCount];                             // 新档从 0 开始
         public List<TrainJob> Training = new List<TrainJob>();         // 按序；队尾完成时间最晚
         public March? March;          // 行军状态；null = 正在城内
         public int HighestMonster;    // 通关过的怪物等级，解锁下一个
@@ -47,22 +47,22 @@ namespace MyGame.Shared
         public bool CityPlaced;            // 已放下城主府，建造开始
         public int CityX, CityY;
 
-        public int[] Wounded = new int[15];                            // 重伤兵：每格只统计总数
+        public int[] Wounded = new int[TroopConfig.SlotCount];                            // 重伤兵：每格只统计总数
         public HealJob? Healing;                                       // 当前康复批次
         // v4：统计、任务、科研
-        public long[] Stats = new long[7];                             // 累计计数器
-        public long[] DailyStats = new long[7];                        // 今日计数器
+        public long[] Stats = new long[TaskConfig.StatCount];                             // 累计计数器
+        public long[] DailyStats = new long[TaskConfig.StatCount];                        // 今日计数器
         public long DailyDay;                                          // 当前 DailyStats 对应的 UTC 天号（日界切换）
         public int MainTask;                                           // 已领到第几条主线任务
         public List<int> DailyClaimed = new List<int>();               // 今日已领星数任务ID
-        public int[] TechLevels = new int[8];                          // 各系科研等级
+        public int[] TechLevels = new int[TechConfig.Count];                          // 各系科研等级
         public ResearchJob? Research;                                  // 研究中一项
     }
 
     public class HealJob
     {
         public long FinishAt;
-        public int[] Troops = new int[15]; // 本批送往康复的重伤兵
+        public int[] Troops = new int[TroopConfig.SlotCount]; // 本批送往康复的重伤兵
     }
 
     public class TrainJob
@@ -92,8 +92,8 @@ namespace MyGame.Shared
         public string DefenderName;
         public bool Rally;            // 集结出征
         public int RallyId;           // 集结队 id
-        public int[] Troops = new int[15];      // 本队带了多少兵
-        public int[] Survivors = new int[15];
+        public int[] Troops = new int[TroopConfig.SlotCount];      // 本队带了多少兵
+        public int[] Survivors = new int[TroopConfig.SlotCount];
         public double Gathered;       // 已采集的资源数量
     }
 
@@ -103,8 +103,8 @@ namespace MyGame.Shared
         public string Title;
         public int MonsterLevel;
         public bool Won;
-        public int[] Sent = new int[15];
-        public int[] Lost = new int[15];
+        public int[] Sent = new int[TroopConfig.SlotCount];
+        public int[] Lost = new int[TroopConfig.SlotCount];
         public Cost Loot = new Cost();
         public double LootXp;
         public List<string> Lines = new List<string>();

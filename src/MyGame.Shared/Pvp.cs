@@ -17,7 +17,7 @@ namespace MyGame.Shared
         public static int Capacity(PlayerState s)
         {
             Building inf = Infirmary(s);
-            return inf == null ? 0 : inf.Level * 200;
+            return inf == null ? 0 : inf.Level * PvpConfig.InfirmaryPerLevel;
         }
         public static int Occupied(PlayerState s)
         {
@@ -27,7 +27,7 @@ namespace MyGame.Shared
         // 战败伤亡里转伤兵的部分（医院满了的战死）；返回实际进医院的
         public static int[] Hospitalize(PlayerState s, int[] lost)
         {
-            int[] hurt = new int[15];
+            int[] hurt = new int[TroopConfig.SlotCount];
             int need = Sum(lost);
             int free = Math.Max(0, Capacity(s) - Occupied(s));
             if (need == 0 || free == 0) return hurt;
@@ -45,7 +45,7 @@ namespace MyGame.Shared
             Cost c = new Cost();
             for (int i = 0; i < troops.Length; i++)
             {
-                Cost u = TroopConfig.Times(TroopConfig.SlotCost(i), troops[i] * 0.5);
+                Cost u = TroopConfig.Times(TroopConfig.SlotCost(i), troops[i] * PvpConfig.HealCostFraction);
                 c.Food += u.Food; c.Wood += u.Wood; c.Coal += u.Coal; c.Iron += u.Iron;
             }
             c.Food = Math.Ceiling(c.Food); c.Wood = Math.Ceiling(c.Wood); c.Coal = Math.Ceiling(c.Coal); c.Iron = Math.Ceiling(c.Iron);
@@ -53,7 +53,7 @@ namespace MyGame.Shared
         }
         public static long HealSeconds(int total, int infirmaryLevel)
         {
-            return (long)Math.Ceiling(total * 1.0 / (1.0 + 0.25 * (infirmaryLevel - 1)));
+            return (long)Math.Ceiling(total * PvpConfig.HealSecondsPerTroop / (1.0 + 0.25 * (infirmaryLevel - 1)));
         }
         public static string CheckHeal(PlayerState s)
         {
@@ -69,7 +69,7 @@ namespace MyGame.Shared
             if (err != null) return err;
             GameLogic.Pay(s, HealCost(s.Wounded));
             s.Healing = new HealJob { Troops = (int[])s.Wounded.Clone(), FinishAt = now + HealSeconds(Sum(s.Wounded), Infirmary(s).Level) };
-            s.Wounded = new int[15];
+            s.Wounded = new int[TroopConfig.SlotCount];
             return null;
         }
 
@@ -77,7 +77,7 @@ namespace MyGame.Shared
         public static string CheckAttack(PlayerState attacker, long attackerId, WorldObject city, bool sameAlliance)
         {
             if (city.OwnerId == attackerId) return "不能攻击自己";
-            if (PvpConfig.Protected(GameLogic.FurnaceLevel(attacker))) return "火炉 " + 3 + " 级后才能进攻玩家";
+            if (PvpConfig.Protected(GameLogic.FurnaceLevel(attacker))) return "火炉 " + PvpConfig.ProtectedBelowFurnace + " 级后才能进攻玩家";
             if (PvpConfig.Protected(city.FurnaceLevel)) return "对方在新手保护中";
             if (sameAlliance) return "不能攻击盟友";
             return null;
@@ -89,8 +89,8 @@ namespace MyGame.Shared
             public bool Won;
             public int DefenderTroops;
             public int DefenderLost;
-            public int[] Survivors = new int[15];
-            public int[] Lost = new int[15];
+            public int[] Survivors = new int[TroopConfig.SlotCount];
+            public int[] Lost = new int[TroopConfig.SlotCount];
             public Cost Plunder = new Cost();
             public List<string> Lines = new List<string>();
         }
@@ -105,7 +105,7 @@ namespace MyGame.Shared
             CityBattle res = new CityBattle();
             List<Squad> att = ArmyLogic.Army(troops, atkB, defB, hpB);
             double dAtk, dDef, dHp; ArmyLogic.ArmyBonus(def, false, out dAtk, out dDef, out dHp);
-            dDef += 0.05 * GameLogic.FurnaceLevel(def);
+            dDef += PvpConfig.DefBonusPerFurnaceLevel * GameLogic.FurnaceLevel(def);
             int[] dTroops = (int[])def.Troops.Clone();
             List<Squad> dArmy = ArmyLogic.Army(dTroops, dAtk, dDef, dHp);
             if (dArmy.Count == 0)
@@ -115,10 +115,10 @@ namespace MyGame.Shared
             }
             else res.Won = ArmyLogic.Fight(att, dArmy, res.Lines);
 
-            int[] lostA = new int[15], lostD = new int[15];
+            int[] lostA = new int[TroopConfig.SlotCount], lostD = new int[TroopConfig.SlotCount];
             foreach (Squad s in att) res.Survivors[s.Slot] = (int)Math.Round(s.Count);
             foreach (Squad s in dArmy) lostD[s.Slot] = (int)Math.Round(s.Count);
-            for (int i = 0; i < 15; i++)
+            for (int i = 0; i < TroopConfig.SlotCount; i++)
             {
                 res.Lost[i] = troops[i] - res.Survivors[i];
                 lostA[i] = dTroops[i] - lostD[i];
@@ -128,12 +128,12 @@ namespace MyGame.Shared
 
             if (res.Won)
             {
-                double reserve = 1000.0 * GameLogic.FurnaceLevel(def);
+                double reserve = PvpConfig.ProtectedPerFurnaceLevel * GameLogic.FurnaceLevel(def);
                 double[] have = new double[4] { def.Food, def.Wood, def.Coal, def.Iron };
                 double[] take = new double[4];
                 double takeSum = 0;
-                for (int i = 0; i < 4; i++) { take[i] = Math.Max(0, have[i] - reserve) * 0.2; takeSum += take[i]; }
-                double basket = Sum(res.Survivors) * 10.0;
+                for (int i = 0; i < 4; i++) { take[i] = Math.Max(0, have[i] - reserve) * PvpConfig.PlunderFraction; takeSum += take[i]; }
+                double basket = Sum(res.Survivors) * WorldConfig.LoadPerTroop;
                 double k = takeSum > basket ? basket / takeSum : 1;
                 for (int i = 0; i < 4; i++) take[i] = Math.Floor(take[i] * k);
                 def.Food -= take[0]; def.Wood -= take[1]; def.Coal -= take[2]; def.Iron -= take[3];

@@ -9,7 +9,7 @@ namespace MyGame.Shared
     {
         public long Uid;
         public string Name;
-        public int[] Troops = new int[15];
+        public int[] Troops = new int[TroopConfig.SlotCount];
     }
 
     public class Rally
@@ -43,7 +43,7 @@ namespace MyGame.Shared
                 Pvp = r.TargetKind == TileKind.City, DefenderId = r.DefenderId, DefenderName = r.TargetName,
                 DepartAt = now, ArriveAt = r.ArriveAt,
             };
-            for (int i = 0; i < 15; i++) { m.Troops[i] = troops[i]; s.Troops[i] -= troops[i]; }
+            for (int i = 0; i < TroopConfig.SlotCount; i++) { m.Troops[i] = troops[i]; s.Troops[i] -= troops[i]; }
             s.March = m;
             return null;
         }
@@ -51,7 +51,7 @@ namespace MyGame.Shared
         // 全队兵力合计（顺带规整每个成员的兵力数组）
         public static int[] TotalTroops(Rally r)
         {
-            int[] t = new int[15];
+            int[] t = new int[TroopConfig.SlotCount];
             foreach (RallyMember m in r.Members)
             {
                 m.Troops = TroopConfig.Normalize(m.Troops);
@@ -65,8 +65,8 @@ namespace MyGame.Shared
         {
             int[] total = TotalTroops(r);
             List<int[]> each = new List<int[]>();
-            foreach (RallyMember m in r.Members) each.Add(new int[15]);
-            for (int s = 0; s < 15; s++)
+            foreach (RallyMember m in r.Members) each.Add(new int[TroopConfig.SlotCount]);
+            for (int s = 0; s < TroopConfig.SlotCount; s++)
             {
                 if (total[s] == 0) continue;
                 int given = 0;
@@ -88,7 +88,7 @@ namespace MyGame.Shared
             List<Squad> army = ArmyLogic.Army(TotalTroops(r), r.AtkBonus, r.DefBonus, r.HpBonus);
             List<Squad> monster = new List<Squad> { TroopConfig.Monster(r.MonsterLevel) };
             bool won = ArmyLogic.Fight(army, monster, lines);
-            survivors = new int[15];
+            survivors = new int[TroopConfig.SlotCount];
             foreach (Squad s in army) survivors[s.Slot] = (int)Math.Round(s.Count);
             return won;
         }
@@ -98,8 +98,8 @@ namespace MyGame.Shared
         {
             March m = s.March;
             if (m == null || !m.Rally || m.RallyId != r.Id || m.Fought) return;
-            int[] lost = new int[15];
-            for (int i = 0; i < 15; i++) lost[i] = m.Troops[i] - survivors[i];
+            int[] lost = new int[TroopConfig.SlotCount];
+            for (int i = 0; i < TroopConfig.SlotCount; i++) lost[i] = m.Troops[i] - survivors[i];
             m.Survivors = survivors;
             m.Won = won;
             m.Fought = true;
@@ -108,7 +108,7 @@ namespace MyGame.Shared
             {
                 Won = won, Sent = (int[])m.Troops.Clone(), Lost = lost, Time = time,
             };
-            int[] hurt = new int[15];
+            int[] hurt = new int[TroopConfig.SlotCount];
             if (r.TargetKind == TileKind.City)
             {
                 m.Plunder = plunder;

@@ -79,7 +79,7 @@ namespace MyGame.Shared
         {
             if (troops == null) return 0;
             double p = 0;
-            for (int i = 0; i < troops.Length && i < 15; i++)
+            for (int i = 0; i < troops.Length && i < TroopConfig.SlotCount; i++)
             {
                 if (troops[i] <= 0) continue;
                 Squad u = TroopConfig.Unit(i);

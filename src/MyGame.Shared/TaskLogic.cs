@@ -4,13 +4,13 @@ namespace MyGame.Shared
     {
         public static long Day(long now)
         {
-            return now / 86400;
+            return now / TaskConfig.DaySeconds;
         }
 
         static void EnsureArrays(PlayerState s)
         {
-            if (s.Stats == null || s.Stats.Length < 7) System.Array.Resize(ref s.Stats, 7);
-            if (s.DailyStats == null || s.DailyStats.Length < 7) System.Array.Resize(ref s.DailyStats, 7);
+            if (s.Stats == null || s.Stats.Length < TaskConfig.StatCount) System.Array.Resize(ref s.Stats, TaskConfig.StatCount);
+            if (s.DailyStats == null || s.DailyStats.Length < TaskConfig.StatCount) System.Array.Resize(ref s.DailyStats, TaskConfig.StatCount);
         }
 
         static void EnsureDay(PlayerState s, long now)
@@ -19,7 +19,7 @@ namespace MyGame.Shared
             long today = Day(now);
             if (s.DailyDay == today) return;                  // 同一天
             s.DailyDay = today;
-            s.DailyStats = new long[7];
+            s.DailyStats = new long[TaskConfig.StatCount];
             s.DailyClaimed.Clear();
         }
 
@@ -57,7 +57,7 @@ namespace MyGame.Shared
         // 某日常任务的进度；全勤那条看「今天已领了几条」
         public static long DailyProgress(PlayerState s, TaskDef t, long now)
         {
-            if (t.Id == 100)
+            if (t.Id == TaskConfig.AllDailyBonusId)
             {
                 int n = 0;
                 foreach (var d in TaskConfig.DailyTasks)
@@ -105,7 +105,7 @@ namespace MyGame.Shared
             TaskDef t = null;
             foreach (var d in TaskConfig.DailyTasks)
                 if (d.Id == id) t = d;
-            if (id == 100) t = TaskConfig.AllDailyBonus;
+            if (id == TaskConfig.AllDailyBonusId) t = TaskConfig.AllDailyBonus;
             if (t == null) return "任务不存在";
             EnsureDay(s, now);
             if (s.DailyClaimed.Contains(id)) return "今天已经领过了";
