@@ -62,9 +62,8 @@ namespace MyGame.Shared
 
         public static long BuildTime(PlayerState s, BuildingType t, int level)
         {
-            long sec = Math.Max(1, (long)Math.Round(
+            return Math.Max(1, (long)Math.Round(
                 GameConfig.BuildSeconds(t, level) * (1 - TechLogic.Bonus(s, TechType.BuildSpeed))));
-            return sec;
         }
 
         public static Cost NetPerHour(PlayerState s)

@@ -103,10 +103,10 @@ public static class GameConfig
     /// by 1.5^(level-1).</summary>
     public static long BuildSeconds(BuildingType t, int level)
     {
-        int baseMinutes = t == BuildingType.Furnace ? 60
+        int baseSeconds = t == BuildingType.Furnace ? 60
             : (TroopConfig.IsCamp(t) || t == BuildingType.Infirmary || t == BuildingType.Academy) ? 30
             : 20;
-        return (long)System.Math.Round(baseMinutes * System.Math.Pow(1.5, level - 1));
+        return (long)System.Math.Round(baseSeconds * System.Math.Pow(1.5, level - 1));
     }
 
     /// <summary>Per-hour rates granted by a productive building at level [level] (>= 1).</summary>

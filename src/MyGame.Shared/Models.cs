@@ -29,7 +29,7 @@ namespace MyGame.Shared
         public int NextId;
         public List<Building> Buildings = new List<Building>();
 
-        // v2：英雄系统
+        // 英雄系统
         public int RecruitTickets;
         public double HeroXp;
         public List<Hero> Heroes = new List<Hero>();
@@ -37,7 +37,7 @@ namespace MyGame.Shared
         public int ExploreStage; // 当前面临的第几关；0 表示还没初始化
         public long IdleSince;   // 上次领取挂机收益的时间
 
-        // v3：部队系统
+        // 部队系统
         public int[] Troops = new int[TroopConfig.SlotCount];                             // 新档从 0 开始
         public List<TrainJob> Training = new List<TrainJob>();         // 按序；队尾完成时间最晚
         public March? March;          // 行军状态；null = 正在城内
@@ -49,7 +49,7 @@ namespace MyGame.Shared
 
         public int[] Wounded = new int[TroopConfig.SlotCount];                            // 重伤兵：每格只统计总数
         public HealJob? Healing;                                       // 当前康复批次
-        // v4：统计、任务、科研
+        // 统计、任务、科研
         public long[] Stats = new long[TaskConfig.StatCount];                             // 累计计数器
         public long[] DailyStats = new long[TaskConfig.StatCount];                        // 今日计数器
         public long DailyDay;                                          // 当前 DailyStats 对应的 UTC 天号（日界切换）

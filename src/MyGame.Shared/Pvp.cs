@@ -115,16 +115,16 @@ namespace MyGame.Shared
             }
             else res.Won = ArmyLogic.Fight(att, dArmy, res.Lines);
 
-            int[] lostA = new int[TroopConfig.SlotCount], lostD = new int[TroopConfig.SlotCount];
+            int[] dLost = new int[TroopConfig.SlotCount], dSurvivors = new int[TroopConfig.SlotCount];
             foreach (Squad s in att) res.Survivors[s.Slot] = (int)Math.Round(s.Count);
-            foreach (Squad s in dArmy) lostD[s.Slot] = (int)Math.Round(s.Count);
+            foreach (Squad s in dArmy) dSurvivors[s.Slot] = (int)Math.Round(s.Count);
             for (int i = 0; i < TroopConfig.SlotCount; i++)
             {
                 res.Lost[i] = troops[i] - res.Survivors[i];
-                lostA[i] = dTroops[i] - lostD[i];
+                dLost[i] = dTroops[i] - dSurvivors[i];
             }
-            def.Troops = lostD;
-            int[] hurt = Hospitalize(def, lostA);
+            def.Troops = dSurvivors;
+            int[] hurt = Hospitalize(def, dLost);
 
             if (res.Won)
             {
@@ -141,14 +141,14 @@ namespace MyGame.Shared
             }
 
             res.DefenderTroops = Sum(dTroops);
-            res.DefenderLost = Sum(lostA);
+            res.DefenderLost = Sum(dLost);
             MarchReport report = new MarchReport
             {
-                Title = defenderReportTitle, Won = !res.Won, Sent = dTroops, Lost = lostA, Time = time
+                Title = defenderReportTitle, Won = !res.Won, Sent = dTroops, Lost = dLost, Time = time
             };
             report.Lines.Add("进攻方派出 " + Sum(troops) + "，损失 " + Sum(res.Lost));
             report.Lines.Add("我方伤兵 " + Troops3(hurt) + "（医院满了的战死）");
-            report.Lines.Add(res.Won ? "防守失败，被抢走：" + CostLine(res.Plunder) : "防守成功！伤兵 " + Sum(hurt) + "，战死 " + (Sum(lostA) - Sum(hurt)));
+            report.Lines.Add(res.Won ? "防守失败，被抢走：" + CostLine(res.Plunder) : "防守成功！伤兵 " + Sum(hurt) + "，战死 " + (Sum(dLost) - Sum(hurt)));
             ArmyLogic.AddReport(def, report);
             return res;
         }
