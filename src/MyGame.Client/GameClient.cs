@@ -237,7 +237,7 @@ namespace MyGame.Client
 
         private async void Resync()
         {
-            _nextResync = Time.time + 30;
+            _nextResync = Time.time + ResyncSeconds;
             var r = await _api.GetState();
             if (r.Unauthorized) { Logout(); return; }
             if (r.Data != null && r.Data.Ok) SetState(r.Data);
@@ -247,7 +247,7 @@ namespace MyGame.Client
         {
             _state = r.State;
             _timeOffset = r.ServerTime - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            _nextResync = Time.time + 30;
+            _nextResync = Time.time + ResyncSeconds;
             _sideKey = null;
         }
 
@@ -279,7 +279,7 @@ namespace MyGame.Client
         private static string NormalizeServer(string s)
         {
             s = (s ?? "").Trim().TrimEnd('/');
-            if (s.Length == 0) return "https://game-server.example";
+            if (s.Length == 0) return Api.DefaultUrl;
             if (s.Contains("://")) return s;
             if (s.IndexOf(':') < 0) s += ":5000";
             return "http://" + s;
@@ -413,7 +413,7 @@ namespace MyGame.Client
         private void BuildCampView()
         {
             var grid = UI.Place(UI.Rect("Grid", _view), 0.02f, 0.08f, 0.6f, 0.86f);
-            const int cols = 6, rows = 6;
+            const int cols = GameConfig.GridWidth, rows = GameConfig.GridHeight;
             _cellImg = new Image[cols, rows];
             _cellIcon = new Image[cols, rows];
             _cellFire = new Image[cols, rows];
@@ -446,9 +446,9 @@ namespace MyGame.Client
         private void RefreshCamp()
         {
             var s = _state;
-            for (int x = 0; x < 6; x++)
+            for (int x = 0; x < GameConfig.GridWidth; x++)
             {
-                for (int y = 0; y < 6; y++)
+                for (int y = 0; y < GameConfig.GridHeight; y++)
                 {
                     var b = GameLogic.At(s, x, y);
                     bool selected = x == _selX && y == _selY;
@@ -560,11 +560,11 @@ namespace MyGame.Client
         {
             switch (b.Type)
             {
-                case BuildingType.Furnace: return "营地的核心。等级决定其他建筑上限。\n点燃时每小时烧煤 " + b.Level * 30;
-                case BuildingType.Shelter: return "容纳幸存者 " + b.Level * 5 + " 人";
+                case BuildingType.Furnace: return "营地的核心。等级决定其他建筑上限。\n点燃时每小时烧煤 " + b.Level * GameConfig.CoalBurnPerFurnaceLevelPerHour;
+                case BuildingType.Shelter: return "容纳幸存者 " + b.Level * GameConfig.SurvivorsPerShelterLevel + " 人";
                 default:
                     if (b.Type == BuildingType.Academy) return "在「科技」页研究科技。\n科技等级上限 = 研究所等级，等级越高研究越快";
-                    if (b.Type == BuildingType.Infirmary) return "战斗损失先进医院变成伤兵，可在「军队」页治疗。\n容量 " + b.Level * 200 + " 人";
+                    if (b.Type == BuildingType.Infirmary) return "战斗损失先进医院变成伤兵，可在「军队」页治疗。\n容量 " + b.Level * PvpConfig.InfirmaryPerLevel + " 人";
                     if (TroopConfig.IsCamp(b.Type))
                         return "在「军队」页训练士兵。\n每批最多 " + TroopConfig.MaxBatch(b.Level) + " 人，等级越高训练越快";
                     var p = GameConfig.ProductionPerHour(b.Type, b.Level);
@@ -742,7 +742,7 @@ namespace MyGame.Client
             _chatText.alignment = TextAnchor.LowerLeft;
             var inputRow = UI.Row(chat, 46f);
             _chatInput = UI.Input(inputRow, "说点什么…");
-            _chatInput.characterLimit = 200;
+            _chatInput.characterLimit = AllianceConfig.MaxChatLength;
             UI.Place(_chatInput.GetComponent<RectTransform>(), 0f, 0f, 0.75f, 1f, 2f);
             _chatInput.onEndEdit.AddListener(_ =>
             {
@@ -766,14 +766,14 @@ namespace MyGame.Client
 
             UI.Height(UI.Label(help, "集结  <size=15><color=#aaaaaa>在地图上点目标发起</color></size>", 22), 30f);
             var rallyRow = UI.Row(help, 36f);
-            _rallyInput = new InputField[3];
-            for (int i = 0; i < 3; i++)
+            _rallyInput = new InputField[TroopConfig.TypeCount];
+            for (int i = 0; i < TroopConfig.TypeCount; i++)
             {
                 var type = (TroopType)i;
                 _rallyInput[i] = UI.Input(rallyRow, TroopConfig.Name(type));
                 _rallyInput[i].contentType = InputField.ContentType.IntegerNumber;
                 _rallyInput[i].text = TroopConfig.TypeTotal(_state.Troops, type).ToString();
-                UI.Place(_rallyInput[i].GetComponent<RectTransform>(), i / 3f, 0f, (i + 1) / 3f, 1f, 2f);
+                UI.Place(_rallyInput[i].GetComponent<RectTransform>(), (float)i / TroopConfig.TypeCount, 0f, (float)(i + 1) / TroopConfig.TypeCount, 1f, 2f);
             }
             _rallyBox = UI.Rect("RallyList", help);
             UI.VList(_rallyBox, 4f, 0);
@@ -909,7 +909,7 @@ namespace MyGame.Client
 
         private int[] RallyTroops()
         {
-            var want = new int[3];
+            var want = new int[TroopConfig.TypeCount];
             for (int i = 0; i < want.Length; i++) want[i] = ParseInt(_rallyInput[i].text);
             return TroopConfig.PickHighest(_state.Troops, want);
         }
@@ -918,7 +918,7 @@ namespace MyGame.Client
 
         private void BuildArmyView()
         {
-            const int types = 3;
+            const int types = TroopConfig.TypeCount;
             _troopInfo = new Text[types];
             _trainStatus = new Text[types];
             _trainInput = new InputField[types];
@@ -982,11 +982,11 @@ namespace MyGame.Client
         {
             var s = _state;
             long now = Now();
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < TroopConfig.TypeCount; i++)
             {
                 var type = (TroopType)i;
                 var tiers = new StringBuilder();
-                for (int tier = 1; tier <= 5; tier++)
+                for (int tier = 1; tier <= TroopConfig.MaxTier; tier++)
                 {
                     int n = s.Troops[TroopConfig.Slot(type, tier)];
                     if (n > 0) tiers.Append(tiers.Length > 0 ? " · " : "").Append("T").Append(tier).Append(" ").Append(n);
@@ -1206,7 +1206,7 @@ namespace MyGame.Client
                 levelWhy == null ? new Color(0.3f, 0.6f, 0.35f) : Gray, size: 22), 60f);
 
             string starWhy = HeroLogic.CheckStarUp(s, mine.DefId);
-            string starLabel = mine.Stars < 5
+            string starLabel = mine.Stars < HeroConfig.MaxStars
                 ? "升星（碎片 " + mine.Shards + " / " + HeroConfig.StarUpShards(mine.Stars) + "）" + (starWhy == null ? "" : "\n<size=16>" + starWhy + "</size>")
                 : "已满星";
             UI.Height(UI.Button(_heroDetail, starLabel,
@@ -1326,7 +1326,7 @@ namespace MyGame.Client
 
         private void Pan(int dx, int dy)
         {
-            int size = _world != null ? _world.Size : 60;
+            int size = _world != null ? _world.Size : WorldConfig.Size;
             _camX = Mathf.Clamp(_camX + dx, 0, size - 1);
             _camY = Mathf.Clamp(_camY + dy, 0, size - 1);
             _lastShownTick = 0;
@@ -1344,7 +1344,7 @@ namespace MyGame.Client
         {
             if (Time.time >= _nextWorldFetch || !ViewFetched()) FetchWorld();
             var s = _state;
-            int size = _world != null ? _world.Size : 60;
+            int size = _world != null ? _world.Size : WorldConfig.Size;
             int marchTarget = s.March != null ? s.March.TargetId : -1;
             for (int col = 0; col < MapCols; col++)
             {
@@ -1424,7 +1424,7 @@ namespace MyGame.Client
                 if (obj.Kind != TileKind.Resource)
                     info += "\n派出战力 " + Num(ArmyLogic.ArmyPower(s, troops, obj.Kind == TileKind.Monster));
                 else
-                    info += "\n派出负重 " + Num(PvpLogic.Sum(troops) * 10.0);
+                    info += "\n派出负重 " + Num(PvpLogic.Sum(troops) * WorldConfig.LoadPerTroop);
             }
             info += "\n\n" + MarchText(s, now);
             _mapInfo.text = info;
@@ -1449,7 +1449,7 @@ namespace MyGame.Client
             _sendInput = null;
             if (!sendable) return;
 
-            const int types = 3;
+            const int types = TroopConfig.TypeCount;
             _sendInput = new InputField[types];
             var names = UI.Row(_mapSide, 22f);
             var inputs = UI.Row(_mapSide, 40f);
@@ -1495,7 +1495,7 @@ namespace MyGame.Client
 
         private int[] SendTroops()
         {
-            var want = new int[3];
+            var want = new int[TroopConfig.TypeCount];
             if (_sendInput != null)
                 for (int i = 0; i < want.Length; i++) want[i] = ParseInt(_sendInput[i].text);
             return TroopConfig.PickHighest(_state.Troops, want);
@@ -1519,7 +1519,7 @@ namespace MyGame.Client
                     var loot = TroopConfig.Loot(o.Level);
                     string text = "Lv." + o.Level + " " + squad.Name + "（" + TroopConfig.Name(type) + "型）\n数量 " + squad.Count
                         + "  战力 " + Num(TroopConfig.Power(squad))
-                        + "\n克制它的：" + TroopConfig.Name((TroopType)(((int)type + 2) % 3))
+                        + "\n克制它的：" + TroopConfig.Name((TroopType)(((int)type + 2) % TroopConfig.TypeCount))
                         + "\n战利品：食物 " + loot.Food + " 木材 " + loot.Wood + " 煤炭 " + loot.Coal + " 钢铁 " + loot.Iron
                         + " 经验 " + TroopConfig.LootXp(o.Level);
                     if (o.Level > s.HighestMonster + 1)
@@ -1689,13 +1689,13 @@ namespace MyGame.Client
         {
             var s = _state;
             long now = Now();
-            long toReset = 86400 - now % 86400;
+            long toReset = TaskConfig.DaySeconds - now % TaskConfig.DaySeconds;
             _resetText.text = "<color=#aaaaaa>" + Clock(toReset) + " 后重置（每天 UTC 0 点）</color>";
             var main = TaskLogic.CurrentMain(s);
             var key = new StringBuilder("tasks|").Append(s.MainTask).Append(':').Append(main != null ? main.Progress(s) : 0L).Append('|');
             foreach (var t in TaskConfig.DailyTasks)
                 key.Append(TaskLogic.DailyProgress(s, t, now)).Append(TaskLogic.DailyClaimed(s, t.Id, now) ? "c" : "").Append(';');
-            key.Append(TaskLogic.DailyClaimed(s, 100, now));
+            key.Append(TaskLogic.DailyClaimed(s, TaskConfig.AllDailyBonusId, now));
             if (key.ToString() == _sideKey) return;
             _sideKey = key.ToString();
 
@@ -1735,7 +1735,7 @@ namespace MyGame.Client
             bool done = progress >= task.Target;
             int id = task.Id;
             var row = UI.Row(_dailyBox, 50f);
-            var icon = task.Id == 100 ? Art.Icon("award") : Art.Stat(task.Stat);
+            var icon = task.Id == TaskConfig.AllDailyBonusId ? Art.Icon("award") : Art.Stat(task.Stat);
             UI.Place(UI.Icon(row, icon, claimed ? new Color(1f, 1f, 1f, 0.35f) : Color.white).rectTransform, 0f, 0.15f, 0.08f, 0.85f);
             UI.Place(UI.Label(row, task.Name + "  <size=16>" + progress + "/" + task.Target + "</size>\n<size=15><color=#aaaaaa>"
                 + TaskConfig.RewardText(task) + "</color></size>", 18).rectTransform, 0.1f, 0f, 0.74f, 1f);
@@ -1797,7 +1797,7 @@ namespace MyGame.Client
             UI.Place(UI.Icon(head, Art.Tech(_selTech)).rectTransform, 0f, 0.05f, 0.12f, 0.95f);
             UI.Place(UI.Label(head, sel.Name + "  Lv." + current, 32).rectTransform, 0.14f, 0f, 1f, 1f);
             UI.Height(UI.Label(_techDetail, "当前：" + (current > 0 ? TechConfig.EffectText(_selTech, current) : "无"), 22), 32f);
-            if (current >= 10)
+            if (current >= TechConfig.MaxLevel)
             {
                 UI.Height(UI.Label(_techDetail, "已满级", 22), 32f);
                 return;
